@@ -76,7 +76,9 @@ public sealed partial class MainWindow : Window
     {
         if (_otaPath is not { } path) { AppendLog("请选择 OTA HEX。"); return; }
         var reboot = _reboot.IsChecked == true;
-        StartOperation("OTA 升级", ct => OtaFlasher.FlashOtaAsync(_client, path, reboot, AppendLog, ct), usesDevice: true);
+        StartOperation("OTA 升级", _ => ProgramFirmwareFileAsync(path, reboot), usesDevice: true);
+        // A reboot into the new firmware re-enumerates the programmer: that removal is expected.
+        _expectedDeviceTransition = reboot;
     }
 
     private void StartOnline(bool automatic)
@@ -103,7 +105,7 @@ public sealed partial class MainWindow : Window
         {
             AppendLog(validationError); return;
         }
-        StartOperation(automatic ? "自动烧录" : "在线烧录", ct => _netOcd.StartUserFlashAsync(request, ct), usesDevice: true);
+        StartOperation(automatic ? "自动烧录" : "在线烧录", _ => RunFlashJobAsync(request), usesDevice: true);
     }
 
     private async Task ConnectAsync(CancellationToken ct)

@@ -19,7 +19,7 @@ public sealed partial class MainWindow : Window
     /// Drives the device search box the way typing would and returns the options from its next
     /// Populated event, failing after five seconds with a snapshot of the search state.
     /// </summary>
-    private async System.Threading.Tasks.Task<DeviceOption[]> PopulateDeviceOptionsAsync(string text)
+    private async System.Threading.Tasks.Task<DeviceOption[]> TypeChipQueryAsync(string text)
     {
         // Continuations run asynchronously so completing the result inside the event handler does
         // not resume the awaiting code on the raising call stack.

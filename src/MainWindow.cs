@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
     private const string ThemeAccentSoft = "#FFF5EF";
     private const string ThemeInset = "#F5F6F8";
 
-    private readonly UsbTrafficLog _trace = new(enabled: true, showPayloads: false);
+    private readonly UsbTrafficLog _trace = new(enabled: false, showPayloads: false);
     private readonly IAlreroTransport _transport;
     private readonly AlreroClient _client;
     private readonly DeviceLibrary _library;
