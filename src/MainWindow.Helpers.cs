@@ -179,36 +179,45 @@ public sealed partial class MainWindow : Window
     }
 
     /// <summary>
-    /// Brings the window in line with what the USB monitor saw. A device operation whose
-    /// programmer left the bus is stopped as failed, unless the operation made it leave. When idle,
-    /// a programmer that appeared is connected, and a connection whose programmer vanished is
-    /// dropped; a requested scan only verifies, so 断开 stays disconnected.
+    /// Brings the window in line with what the USB monitor saw, and answers whether it already is.
+    /// A device operation whose programmer left the bus is stopped as failed, unless the operation
+    /// made it leave. When idle, a programmer that appeared is connected and a connection whose
+    /// programmer vanished is dropped; a requested scan of an unchanged bus only verifies the
+    /// connection, so 断开 stays disconnected.
     /// </summary>
-    private Task ReconcileDeviceSnapshotAsync(UsbDeviceSnapshot snapshot) => Dispatcher.UIThread.InvokeAsync(() =>
+    private Task<bool> ReconcileDeviceSnapshotAsync(UsbDeviceSnapshot snapshot) => Dispatcher.UIThread.InvokeAsync(() =>
     {
-        if (_closing) return;
+        if (_closing) return true;
         if (_activeDeviceLocation is { } active && !snapshot.Locations.Contains(active) && !_expectedDeviceTransition)
         {
             _deviceRemovedDuringOperation = true;
             _operationCancellation?.Cancel();
             _job?.Cancel();
         }
-        if (_busy) return;
+        if (_busy) return false;
         if (_mode == 1)
         {
             if (snapshot.Requested) StartOperation("刷新调试器", PollDeviceAsync, silent: true);
-            return;
+            return true;
         }
         if (_sessionUsbLocation is { } session && !snapshot.Locations.Contains(session))
+        {
             StartOperation("断开设备", async _ =>
             {
                 await _client.DisconnectAsync();
                 await Dispatcher.UIThread.InvokeAsync(SetDisconnected);
             }, silent: true);
-        else if (snapshot.Locations.Count > 0 && (snapshot.Requested
-                     ? _client.IsConnected && Stopwatch.GetElapsedTime(_lastVerifiedPresenceAt) > TimeSpan.FromSeconds(2)
-                     : !_client.IsConnected))
-            StartOperation("连接设备", PollDeviceAsync, silent: true);
+            return false;
+        }
+        if (snapshot.Requested)
+        {
+            if (_client.IsConnected && Stopwatch.GetElapsedTime(_lastVerifiedPresenceAt) > TimeSpan.FromSeconds(2))
+                StartOperation("检查设备", PollDeviceAsync, silent: true);
+            return true;
+        }
+        if (snapshot.Locations.Count == 0 || _displayConnected) return true;
+        StartOperation("连接设备", ConnectAsync, silent: true);
+        return false;
     }).GetTask();
 }
 

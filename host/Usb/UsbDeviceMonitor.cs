@@ -1,13 +1,14 @@
 namespace Alrero.Offline.Host.Usb;
 
-/// <summary>Alrero programmers on the bus at one scan; Requested marks a scan someone asked for.</summary>
+/// <summary>Alrero programmers on the bus at one scan; Requested marks an unchanged scan someone asked for.</summary>
 public sealed record UsbDeviceSnapshot(IReadOnlyList<string> Locations, bool Requested);
 
 /// <summary>
 /// Polls libusb's device list about once a second, and at once on <see cref="RequestScan"/>, and
-/// hands each changed or requested snapshot to the window.
+/// hands each changed or requested snapshot to the window. A snapshot the window has not
+/// settled yet (it answers false) counts as unseen, so the next scan hands it over again.
 /// </summary>
-public sealed class UsbDeviceMonitor(Func<UsbDeviceSnapshot, Task> reconcile, Action<string> log) : IAsyncDisposable
+public sealed class UsbDeviceMonitor(Func<UsbDeviceSnapshot, Task<bool>> reconcile, Action<string> log) : IAsyncDisposable
 {
     private readonly CancellationTokenSource _stop = new();
     private readonly SemaphoreSlim _wake = new(0);
@@ -38,12 +39,9 @@ public sealed class UsbDeviceMonitor(Func<UsbDeviceSnapshot, Task> reconcile, Ac
                 try
                 {
                     var locations = LibUsb.FindProgrammers(context);
-                    var requested = Interlocked.Exchange(ref _requested, 0) == 1;
-                    if (requested || last is null || !locations.SequenceEqual(last))
-                    {
-                        last = locations;
-                        await reconcile(new(locations, requested));
-                    }
+                    var changed = last is null || !locations.SequenceEqual(last);
+                    if (Interlocked.Exchange(ref _requested, 0) == 1 || changed)
+                        last = await reconcile(new(locations, !changed)) ? locations : null;
                 }
                 catch (Exception ex) when (!_stop.IsCancellationRequested) { log("USB 设备扫描失败：" + ex.Message); }
                 try { await _wake.WaitAsync(1000, _stop.Token); }

@@ -7,7 +7,7 @@ public sealed record UsbTrafficSnapshot(IReadOnlyList<UsbTrafficEntry> Entries, 
 public sealed class UsbTrafficLog(bool enabled, bool showPayloads, int capacity = 512)
 {
     private readonly UsbTrafficEntry[] _ring = new UsbTrafficEntry[capacity];
-    private long _next;
+    private long _next, _cleared;
     private volatile bool _enabled = enabled;
 
     public void SetEnabled(bool value) => _enabled = value;
@@ -23,16 +23,17 @@ public sealed class UsbTrafficLog(bool enabled, bool showPayloads, int capacity 
     {
         lock (_ring)
         {
-            var first = Math.Max(cursor, _next - _ring.Length);
+            var from = Math.Max(cursor, _cleared);
+            var oldest = Math.Max(from, _next - _ring.Length);
             var entries = new List<UsbTrafficEntry>();
-            for (var i = first; i < _next; i++) entries.Add(_ring[i % _ring.Length]);
-            return new(entries, _next, first - cursor);
+            for (var i = oldest; i < _next; i++) entries.Add(_ring[i % _ring.Length]);
+            return new(entries, _next, oldest - from);
         }
     }
 
     public void Clear()
     {
         // The sequence keeps counting so a reader's cursor stays valid; it just finds nothing older.
-        lock (_ring) { Array.Clear(_ring); _next += _ring.Length; }
+        lock (_ring) _cleared = _next;
     }
 }
