@@ -43,7 +43,8 @@ public static class Ui
 
     public static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, Any)!.GetValue(target)!;
     public static void Set(object target, string name, object? value) => target.GetType().GetField(name, Any)!.SetValue(target, value);
-    public static object? Call(object target, string name, params object?[] args) => target.GetType().GetMethod(name, Any)!.Invoke(target, args);
+    public static object? Call(object target, string name, params object?[] args)
+        => (target as Type ?? target.GetType()).GetMethod(name, Any)!.Invoke(target is Type ? null : target, args);
 
     public static async Task Until(Func<bool> condition, string failure, int timeoutMs = 10_000)
     {
