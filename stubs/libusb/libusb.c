@@ -47,6 +47,7 @@ static uint16_t pool_count;
 static uint32_t pool_size, write_count;
 static struct pool pools[MAX_POOLS];
 static double absent_until;
+static int reboot_pending;
 static uint8_t reply[8192];
 static int reply_length;
 static uint8_t *ota;
@@ -198,8 +199,7 @@ static void handle_request(const uint8_t *frame, int length)
         free(ota);
         ota = NULL;
         answer(sequence, 0, service, &verified, 1);
-        /* Starting the new firmware: off the bus for 1.5 s, then a fresh enumeration. */
-        if (a[1]) absent_until = now() + 1.5;
+        reboot_pending = a[1];
         break;
     }
     default:
@@ -291,6 +291,9 @@ int libusb_bulk_transfer(struct libusb_device_handle *handle, unsigned char endp
             memcpy(data, reply, reply_length);
             *transferred = reply_length;
             reply_length = 0;
+            /* Once the reply is out, the new firmware starts: off the bus for 1.5 s, then it enumerates again. */
+            if (reboot_pending) absent_until = now() + 1.5;
+            reboot_pending = 0;
         }
     } else rc = ERROR_IO;
     pthread_mutex_unlock(&lock);
