@@ -68,7 +68,7 @@ public sealed partial class AlreroClient(IAlreroTransport transport)
         var config = await GetDeviceConfigAsync(ct);
         var slots = await ReadSlotsAsync(config, ct);
         var text = $"{config.SlotCount}/{config.TargetFirmwareMaxSize}/{config.WriteCount}/" + string.Join(";", slots.Select(x => $"{x.State}:{x.FirmwareName}:{x.Crc32:X8}"));
-        return new(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))), config, slots);
+        return new(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text))), slots);
     }
 
     /// <summary>Size, pool-padded size, CRC16 and time of a HEX file, as the layout it was asked for would store it.</summary>

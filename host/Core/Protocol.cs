@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace Alrero.Offline.Host.Core;
 
 public sealed record HostVersion(string Version)
@@ -54,7 +52,7 @@ public sealed record AlreroDeviceInfo(string Mode, long NorFlashSizeBytes, strin
 public sealed record AlreroDeviceConfig(int SlotCount, uint TargetFirmwareMaxSize, uint WriteCount);
 public sealed record AlreroSlotInfo(int Index, string? FirmwareName, string State, uint Length, uint Crc32);
 public sealed record AlreroDeviceLayout(AlreroDeviceInfo Device, AlreroDeviceConfig? Config, IReadOnlyList<AlreroSlotInfo> Slots);
-public sealed record AlreroSlotLayout(string LayoutHash, AlreroDeviceConfig Config, IReadOnlyList<AlreroSlotInfo> Slots);
+public sealed record AlreroSlotLayout(string LayoutHash, IReadOnlyList<AlreroSlotInfo> Slots);
 public sealed record AlreroFileInfo(string Path, long FileLen, long PadLen, ushort Crc16, long ModifiedUtc);
 public sealed record InitializationResult(int SlotCount, uint SlotSize);
 public sealed record AlreroSlotProgramResult(int Slot, string FirmwareName, int Length, uint Crc32, uint WriteCount);

@@ -15,7 +15,6 @@ public sealed class CmsisPack
 
     public string Vendor { get; }
     public string Name { get; }
-    public string Description { get; }
     public IReadOnlyList<PackDevice> Devices { get; }
 
     private CmsisPack(byte[] data, string fileName)
@@ -36,7 +35,6 @@ public sealed class CmsisPack
         var package = pdsc.Root!;
         Vendor = package.Element("vendor")?.Value.Trim() ?? "";
         Name = package.Element("name")?.Value.Trim() ?? Path.GetFileNameWithoutExtension(fileName);
-        Description = package.Element("description")?.Value.Trim() ?? "";
         var devices = new List<PackDevice>();
         foreach (var family in package.Element("devices")?.Elements("family") ?? [])
             Collect(family, [], [], devices);

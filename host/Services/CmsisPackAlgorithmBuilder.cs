@@ -12,8 +12,7 @@ public sealed record CmsisFlashAlgorithm(string Device, string Path, uint LoadAd
     uint StaticBase, uint BufferAddress, uint StackPointer,
     string FlashName, uint FlashStart, uint FlashSize, uint PageSize, byte EmptyValue, IReadOnlyList<FlashSector> Sectors)
 {
-    /// <summary>Address of the BKPT instruction the entry points return to, just below the code.</summary>
-    public uint BreakpointAddress => LoadAddress - HeaderSize;
+    /// <summary>Room left below the code for the breakpoint the entry points return to.</summary>
     public const uint HeaderSize = 32;
 }
 

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Text;
 using Alrero.Offline.Host.Core;
 using Alrero.Offline.Host.Support;

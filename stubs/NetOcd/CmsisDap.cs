@@ -31,14 +31,11 @@ public sealed class CmsisDapSession : IDisposable
     public static bool TargetAttached
         => Environment.GetEnvironmentVariable("NETOCD_STANDIN_DETACHED") is not { Length: > 0 } path || !File.Exists(path);
 
-    public uint Frequency { get; private set; }
-
     /// <summary>Connects over SWD; fails like a real probe when no target answers.</summary>
     public uint Connect(uint frequency, bool underReset)
     {
         if (frequency is < 1_000 or > 50_000_000) throw new ArgumentOutOfRangeException(nameof(frequency), $"SWD clock {frequency} Hz is out of range.");
         if (!TargetAttached) throw new IOException("No target responded on SWD (DP IDCODE read failed).");
-        Frequency = frequency;
         _connected = true;
         return 0x2BA01477; // The DP IDCODE of a Cortex-M SW-DP.
     }
