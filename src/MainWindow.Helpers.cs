@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
     private static TextBox ScriptInput() => new()
     {
         AcceptsReturn = true, TextWrapping = TextWrapping.NoWrap, MinHeight = 120, FontFamily = Typography.CodeFont,
-        PlaceholderText = "每行一条指令：write 地址 值 / read 地址 / wait 地址 掩码 值 [超时ms] / delay ms / flm 算法 erasechip|erase 地址|program 地址 字；# 注释"
+        PlaceholderText = "每行一条指令：write / read / wait / delay / flm，# 开始注释"
     };
 
     private static TextBox ReadOnly(string placeholder) => new() { IsReadOnly = true, PlaceholderText = placeholder };
@@ -181,14 +181,15 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Brings the window in line with what the USB monitor saw, and answers whether it already is.
     /// A device operation whose programmer left the bus is stopped as failed, unless the operation
-    /// made it leave. When idle, a programmer that appeared is connected and a connection whose
+    /// made it leave; on the online page the session is a probe, which this monitor does not
+    /// follow. When idle, a programmer that appeared is connected and a connection whose
     /// programmer vanished is dropped; a requested scan of an unchanged bus only verifies the
     /// connection, so 断开 stays disconnected.
     /// </summary>
     private Task<bool> ReconcileDeviceSnapshotAsync(UsbDeviceSnapshot snapshot) => Dispatcher.UIThread.InvokeAsync(() =>
     {
         if (_closing) return true;
-        if (_activeDeviceLocation is { } active && !snapshot.Locations.Contains(active) && !_expectedDeviceTransition)
+        if (IsDeviceMode && _activeDeviceLocation is { } active && !snapshot.Locations.Contains(active) && !_expectedDeviceTransition)
         {
             _deviceRemovedDuringOperation = true;
             _operationCancellation?.Cancel();

@@ -32,8 +32,9 @@ public sealed partial class AlreroClient(IAlreroTransport transport)
             await transport.WriteAsync(new AlreroFrame(AlreroFrame.FrameMarker, 0, 0, sequence, [service, .. arguments]).Encode(), timeoutMs, ct);
             var buffer = new byte[ChunkSize + 1024];
             var count = await transport.ReadAsync(buffer, timeoutMs, ct);
-            var reply = AlreroFrame.Decode(buffer.AsSpan(0, count)).Payload;
-            if (reply.Length < 4 || reply[1] != service)
+            var frame = AlreroFrame.Decode(buffer.AsSpan(0, count));
+            var reply = frame.Payload;
+            if (frame.Sequence != sequence || reply.Length < 4 || reply[1] != service)
                 throw new InvalidDataException($"设备应答与请求不符（服务 {service}）。");
             var data = reply.AsSpan(4, Math.Min(BinaryPrimitives.ReadUInt16BigEndian(reply.AsSpan(2)), reply.Length - 4)).ToArray();
             if (reply[0] != 0)

@@ -20,18 +20,18 @@ public sealed class CmsisPack
     private CmsisPack(byte[] data, string fileName)
     {
         _data = data;
+        ZipArchive zip;
+        try { zip = new ZipArchive(new MemoryStream(data)); }
+        catch (InvalidDataException ex) { throw new InvalidDataException($"{fileName} 不是有效的 CMSIS-Pack（zip）文件：{ex.Message}"); }
         XDocument pdsc;
-        try
+        using (zip)
         {
-            using var zip = new ZipArchive(new MemoryStream(data));
             var entry = zip.Entries.FirstOrDefault(e => e.FullName.EndsWith(".pdsc", StringComparison.OrdinalIgnoreCase))
                 ?? throw new InvalidDataException($"{fileName} 中没有 .pdsc 描述文件，不是 CMSIS-Pack。");
             using var stream = entry.Open();
-            pdsc = XDocument.Load(stream);
+            try { pdsc = XDocument.Load(stream); }
+            catch (System.Xml.XmlException ex) { throw new InvalidDataException($"{fileName} 的 .pdsc 无法解析：{ex.Message}"); }
         }
-        catch (InvalidDataException ex) when (ex.Message.Contains(".pdsc") is false)
-        { throw new InvalidDataException($"{fileName} 不是有效的 CMSIS-Pack（zip）文件：{ex.Message}"); }
-        catch (System.Xml.XmlException ex) { throw new InvalidDataException($"{fileName} 的 .pdsc 无法解析：{ex.Message}"); }
         var package = pdsc.Root!;
         Vendor = package.Element("vendor")?.Value.Trim() ?? "";
         Name = package.Element("name")?.Value.Trim() ?? Path.GetFileNameWithoutExtension(fileName);

@@ -49,13 +49,13 @@ internal static unsafe partial class LibUsb
         var found = new List<string>();
         var count = (long)GetDeviceList(context, out var list);
         if (count < 0) throw new IOException($"无法读取 USB 设备列表（libusb {count}）。");
+        var ports = stackalloc byte[8];
         try
         {
             for (var i = 0; i < count; i++)
             {
                 if (GetDeviceDescriptor(list[i], out var descriptor) != 0 ||
                     descriptor.idVendor != VendorId || descriptor.idProduct != ProductId) continue;
-                var ports = stackalloc byte[8];
                 var depth = GetPortNumbers(list[i], ports, 8);
                 var location = GetBusNumber(list[i]) + "-" + string.Join(".", new ReadOnlySpan<byte>(ports, Math.Max(depth, 0)).ToArray());
                 found.Add(location);
