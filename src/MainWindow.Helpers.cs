@@ -217,7 +217,8 @@ public sealed partial class MainWindow : Window
             return true;
         }
         if (snapshot.Locations.Count == 0 || _displayConnected) return true;
-        StartOperation("连接设备", ConnectAsync, silent: true);
+        // Unsettled until a scan finds it connected; asking for that scan at once keeps a quick 断开 from being undone.
+        StartOperation("连接设备", async ct => { await ConnectAsync(ct); _deviceMonitor?.RequestScan(); }, silent: true);
         return false;
     }).GetTask();
 }

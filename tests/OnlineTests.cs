@@ -40,8 +40,9 @@ public class OnlineTests
         Assert.Contains("请选择在线烧录的 HEX 文件。", Ui.Log(window));
         Ui.Set(window, "_onlinePath", Files.Temp("online.hex", Files.Hex(0x0800_0100, Files.Bytes(5000, 9))));
         await Ui.RunAsync(window, () => Ui.Call(window, "StartOnline", false));
-        Assert.Contains("烧录成功：TST32F103C8 / online.hex，5000 字节，擦除 2 个扇区，校验通过，已复位", Ui.Log(window));
         Assert.Contains("在线烧录完成", Ui.Log(window));
+        // Lines logged from the job's thread are posted, and may land just after the operation ends.
+        await Ui.Until(() => Ui.Log(window).Contains("烧录成功：TST32F103C8 / online.hex，5000 字节，擦除 2 个扇区，校验通过，已复位"), "no success line");
         await Ui.CloseAsync(window);
     }
 

@@ -3,6 +3,8 @@ using Alrero.Offline.Desktop;
 using Alrero.Offline.Host.Core;
 using Alrero.Offline.Host.Usb;
 using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Headless.XUnit;
 
 namespace Alrero.Tests;
@@ -27,6 +29,27 @@ public class UsbTests
         try { await Ui.Until(() => !Ui.Get<bool>(window, "_displayConnected"), "unplugging was not noticed"); }
         finally { File.Delete(TestApp.Unplugged); }
         await Ui.Until(() => Ui.Get<bool>(window, "_displayConnected"), "the programmer was not reconnected");
+        // 断开 stays disconnected although the programmer is still on the bus.
+        await Task.Delay(300);
+        var disconnect = Ui.Get<StackPanel>(window, "_toolbar").GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "断开");
+        await Ui.RunAsync(window, () => disconnect.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)));
+        await Task.Delay(2500);
+        Assert.False(Ui.Get<bool>(window, "_displayConnected"));
+        await Ui.CloseAsync(window);
+    }
+
+    [AvaloniaFact]
+    public async Task Programmer_leaving_during_a_device_operation_fails_it_unless_the_operation_expected_it()
+    {
+        var window = await Ui.OpenAsync(connected: false);
+        Ui.Set(window, "_activeDeviceLocation", "1-2");
+        Ui.Set(window, "_expectedDeviceTransition", true);
+        await (Task<bool>)Ui.Call(window, "ReconcileDeviceSnapshotAsync", new UsbDeviceSnapshot([], false))!;
+        Assert.False(Ui.Get<bool>(window, "_deviceRemovedDuringOperation"));
+        Ui.Set(window, "_expectedDeviceTransition", false);
+        await (Task<bool>)Ui.Call(window, "ReconcileDeviceSnapshotAsync", new UsbDeviceSnapshot([], false))!;
+        Assert.True(Ui.Get<bool>(window, "_deviceRemovedDuringOperation"));
+        Ui.Set(window, "_activeDeviceLocation", null);
         await Ui.CloseAsync(window);
     }
 
