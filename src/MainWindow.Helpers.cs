@@ -55,6 +55,7 @@ public sealed partial class MainWindow : Window
         {
             row.ColumnDefinitions.Add(new ColumnDefinition(GridLength.Star));
             Grid.SetColumn(controls[i], i);
+            controls[i].HorizontalAlignment = HorizontalAlignment.Stretch;
             row.Children.Add(controls[i]);
         }
         return row;
