@@ -22,7 +22,7 @@ public sealed partial class AlreroClient(IAlreroTransport transport)
     public Task DisconnectAsync() => transport.DisconnectAsync();
     public Task<bool> CheckConnectionAsync(CancellationToken ct = default) => transport.CheckConnectionAsync(ct);
 
-    public async Task<byte[]> RequestAsync(byte service, byte[] arguments, CancellationToken ct = default, int timeoutMs = TimeoutMs)
+    private async Task<byte[]> RequestAsync(byte service, byte[] arguments, CancellationToken ct = default, int timeoutMs = TimeoutMs)
     {
         await _gate.WaitAsync(ct);
         try
@@ -94,16 +94,23 @@ public sealed partial class AlreroClient(IAlreroTransport transport)
     {
         if ((uint)index >= config.SlotCount) throw new ArgumentOutOfRangeException(nameof(index), $"镜像池 {index + 1} 不存在。");
         if (image.Length > config.TargetFirmwareMaxSize) throw new InvalidDataException($"镜像 {image.Length} 字节超过单池容量 {config.TargetFirmwareMaxSize} 字节。");
-        for (var offset = 0; offset < image.Length; offset += ChunkSize)
-        {
-            ct.ThrowIfCancellationRequested();
-            var chunk = image[offset..Math.Min(offset + ChunkSize, image.Length)];
-            await RequestAsync(AlreroService.SlotWrite, [.. U16(index), .. BitConverter.GetBytes(offset), .. chunk], ct);
-        }
+        await WriteChunksAsync(AlreroService.SlotWrite, U16(index), image, null, ct);
         var crc = Checksums.Crc32(image);
         var data = await RequestAsync(AlreroService.SlotCommit, [.. U16(index), .. BitConverter.GetBytes(image.Length), .. BitConverter.GetBytes(crc)], ct, 10_000);
         var slot = ParseSlots(data, 1)[0];
         return new(index, slot.FirmwareName ?? "", image.Length, crc, BinaryPrimitives.ReadUInt32LittleEndian(data.AsSpan(SlotRecordSize)));
+    }
+
+    /// <summary>Sends data a chunk a request, each after the prefix and its offset, reporting the bytes written so far.</summary>
+    private async Task WriteChunksAsync(byte service, byte[] prefix, byte[] data, Action<int>? written, CancellationToken ct)
+    {
+        for (var offset = 0; offset < data.Length; offset += ChunkSize)
+        {
+            ct.ThrowIfCancellationRequested();
+            var chunk = data[offset..Math.Min(offset + ChunkSize, data.Length)];
+            await RequestAsync(service, [.. prefix, .. BitConverter.GetBytes(offset), .. chunk], ct);
+            written?.Invoke(offset + chunk.Length);
+        }
     }
 
     private async Task<AlreroDeviceConfig?> ReadConfigAsync(CancellationToken ct)

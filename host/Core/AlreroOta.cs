@@ -48,13 +48,7 @@ public sealed partial class AlreroClient
         AlreroOtaVerifyMode verify, bool reboot)
     {
         await RequestAsync(AlreroService.OtaBegin, [(byte)image.Target, .. BitConverter.GetBytes(image.Address), .. BitConverter.GetBytes(image.Length)], ct, 10_000);
-        for (var offset = 0; offset < image.Length; offset += ChunkSize)
-        {
-            ct.ThrowIfCancellationRequested();
-            var chunk = image.Data[offset..Math.Min(offset + ChunkSize, image.Length)];
-            await RequestAsync(AlreroService.OtaWrite, [.. BitConverter.GetBytes(offset), .. chunk], ct);
-            progress?.Invoke(new(image.Target, offset + chunk.Length, image.Length));
-        }
+        await WriteChunksAsync(AlreroService.OtaWrite, [], image.Data, written => progress?.Invoke(new(image.Target, written, image.Length)), ct);
         var crc = Checksums.Crc32(image.Data);
         var reply = await RequestAsync(AlreroService.OtaFinish, [(byte)verify, (byte)(reboot ? 1 : 0), .. BitConverter.GetBytes(crc)], ct, 10_000);
         if (reboot)

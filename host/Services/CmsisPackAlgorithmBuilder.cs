@@ -43,7 +43,7 @@ public static class CmsisPackAlgorithmBuilder
         }).ToArray();
     }
 
-    public static bool Matches(string path, string name)
+    private static bool Matches(string path, string name)
         => string.Equals(System.IO.Path.GetFileName(path), name, StringComparison.OrdinalIgnoreCase)
            || string.Equals(System.IO.Path.GetFileNameWithoutExtension(path), name, StringComparison.OrdinalIgnoreCase);
 

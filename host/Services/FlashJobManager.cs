@@ -44,10 +44,8 @@ public sealed class FlashJobManager(INetOcdService netOcd, PackCatalog catalog, 
 
     public FlashJob Start(FlashRequest request)
     {
-        var job = new FlashJob();
-        if (Interlocked.CompareExchange(ref _current, job, null) is { IsFinished: false })
-            throw new InvalidOperationException("已有烧录任务在运行。");
-        _current = job;
+        if (_current is { IsFinished: false }) throw new InvalidOperationException("已有烧录任务在运行。");
+        var job = _current = new FlashJob();
         _ = Task.Run(async () =>
         {
             try
