@@ -58,7 +58,8 @@ public sealed partial class MainWindow : Window
         var reading = false;
         card.PointerEntered += async (_, _) =>
         {
-            // Hovering again while a read is still running does nothing, so repeated pointer
+            details.IsVisible = true;
+            // Hovering again while a read is still running starts no read, so repeated pointer
             // entries never start overlapping reads. The flag is cleared in finally, so a failed
             // read still lets the next hover try again.
             if (reading) return;
@@ -79,8 +80,8 @@ public sealed partial class MainWindow : Window
             catch (Exception exception) { details.Text = path + "\n" + exception.Message; }
             finally { reading = false; }
         };
-        // Clicking shows the details and leaving or losing focus hides them. A hidden TextBlock
-        // stays hidden until the next click, even when the tooltip opens on hover.
+        // Hovering or clicking shows the details and leaving or losing focus hides them, so the
+        // tooltip never opens on hover with its only content hidden.
         card.Click += (_, _) => details.IsVisible = true;
         card.PointerExited += (_, _) => details.IsVisible = false;
         card.LostFocus += (_, _) => details.IsVisible = false;

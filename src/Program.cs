@@ -50,10 +50,10 @@ internal static class Typography
         // check font fallback from the console.
         if (Environment.GetCommandLineArgs().Contains("--smoke-test"))
         {
-            manager.TryMatchCharacter(0x70E7, FontStyle.Normal, FontWeight.Normal,
+            bool matched = manager.TryMatchCharacter(0x70E7, FontStyle.Normal, FontWeight.Normal,
                 FontStretch.Normal, UiFont, System.Globalization.CultureInfo.GetCultureInfo("zh-CN"),
                 out Typeface match);
-            Console.WriteLine($"Typography: UI={UiFont.Name}; Chinese={match.FontFamily.Name}; code={CodeFont}");
+            Console.WriteLine($"Typography: UI={UiFont.Name}; Chinese={(matched ? match.FontFamily.Name : "none")}; code={CodeFont}");
         }
     }
 }

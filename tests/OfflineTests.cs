@@ -4,8 +4,11 @@ using Alrero.Offline.Host.Core;
 using Alrero.Offline.Host.Services;
 using Alrero.Offline.Host.Support;
 using Alrero.Offline.Host.Usb;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 
 namespace Alrero.Tests;
 
@@ -45,6 +48,17 @@ public class OfflineTests
         await Ui.RunAsync(window, () => Ui.Call(window, "Inject"));
         Assert.Contains("镜像已生成：demo / TST32F103C8，3100 字节，2 段", Ui.Log(window));
         Assert.Equal("demo", Ui.Get<IReadOnlyList<AlreroSlotInfo>>(window, "_deviceSlots")[1].FirmwareName);
+        // A file card shows its details on every hover, not only until the pointer first leaves it.
+        Ui.Call(window, "RefreshFirmwareCards");
+        Dispatcher.UIThread.RunJobs();
+        var card = (Button)((Grid)Ui.Get<WrapPanel>(window, "_firmwareCards").Children[0]).Children[0];
+        var details = (TextBlock)ToolTip.GetTip(card)!;
+        card.BringIntoView();
+        Dispatcher.UIThread.RunJobs();
+        var inside = card.TranslatePoint(new Point(20, 20), window)!.Value;
+        foreach (var point in new[] { inside, new Point(5, 5), inside }) { window.MouseMove(point); Dispatcher.UIThread.RunJobs(); }
+        Assert.True(details.IsVisible);
+        await Ui.Until(() => details.Text!.Contains("CRC16"), "the hovered file was not inspected");
         await Ui.CloseAsync(window);
     }
 
